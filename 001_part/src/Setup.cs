@@ -130,5 +130,3 @@ static class Setup
     }
     internal static Label L(string t, int h = 28) => new() { Text = t, Width = 570, Height = h, ForeColor = Color.FromArgb(35, 45, 50) };
 }
-
-static class ApplicationConfiguration { public static void Initialize() { Application.EnableVisualStyles(); Application.SetCompatibleTextRenderingDefault(false); Application.SetHighDpiMode(HighDpiMode.SystemAware); } }

@@ -104,7 +104,7 @@ internal class Quick:ApplicationContext{
  /// offsets 0 and 4, the x and y of MSLLHOOKSTRUCT.pt, and any button-down outside the watched menu
  /// closes it.
  /// </summary>
- IntPtr Mouse(int n,IntPtr w,IntPtr l){if(n>=0){int message=w.ToInt32();int key=data.Modifier=="Alt"?0x12:data.Modifier=="Shift"?0x10:0x11;if(!data.Paused&&message==0x0204&&(GetAsyncKeyState(key)&0x8000)!=0){swallowed=true;dispatcher.BeginInvoke(new Action(CloseMenus));return 1;}if(message==0x0205&&swallowed){swallowed=false;dispatcher.BeginInvoke(new Action(ShowMenu));return 1;}if(message is 0x0201 or 0x0204 or 0x0207 or 0x020B){var menu=watchedMenu;if(menu!=null){Point point=new(Marshal.ReadInt32(l,0),Marshal.ReadInt32(l,4));dispatcher.BeginInvoke(new Action(()=>{if(!menu.IsDisposed&&menu.Visible&&!ContainsPoint(menu,point))menu.Close();}));}}}
+ IntPtr Mouse(int n,IntPtr w,IntPtr l){if(n>=0){int message=w.ToInt32();int key=data.Modifier=="Alt"?0x12:data.Modifier=="Shift"?0x10:0x11;if(!data.Paused&&message==0x0204&&(GetAsyncKeyState(key)&0x8000)!=0){swallowed=true;dispatcher.BeginInvoke(new Action(CloseMenus));return (IntPtr)1;}if(message==0x0205&&swallowed){swallowed=false;dispatcher.BeginInvoke(new Action(ShowMenu));return (IntPtr)1;}if(message is 0x0201 or 0x0204 or 0x0207 or 0x020B){var menu=watchedMenu;if(menu!=null){Point point=new(Marshal.ReadInt32(l,0),Marshal.ReadInt32(l,4));dispatcher.BeginInvoke(new Action(()=>{if(!menu.IsDisposed&&menu.Visible&&!ContainsPoint(menu,point))menu.Close();}));}}}
    return CallNextHookEx(hook,n,w,l);}
  /// <summary>
  /// Confirmation defaults on only for fully qualified paths with runnable or link extensions; URLs

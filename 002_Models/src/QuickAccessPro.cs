@@ -80,4 +80,4 @@ internal static class LicenseGate
         finally{form.Dispose();}
     }
 }
-internal record Shortcut(string Name,string Target,string Category,bool Favorite,bool? ConfirmBeforeOpen=null,string IconMode="auto",string? CustomIcon=null);
+internal record Shortcut(string Name,string Target,string Category,bool Favorite=false,bool? ConfirmBeforeOpen=null,string IconMode="auto",string? CustomIcon=null);
