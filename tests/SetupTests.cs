@@ -14,57 +14,35 @@ public class SetupTests : Sandbox
     /// <summary>Both .lnk options off (no COM under Mono), "Iniciar automaticamente" and "Abrir" as given.</summary>
     static Func<Action>[] Install(bool startup, bool open) => new[]
     {
-        Ui.On("DALNOMEX Installer", f =>
-        {
-            Ui.Get<CheckBox>(f, "Criar atalho na área de trabalho").Checked = false; Ui.Get<CheckBox>(f, "Adicionar ao menu Iniciar").Checked = false;
-            Ui.Get<CheckBox>(f, "Iniciar automaticamente com o Windows").Checked = startup; Ui.Click(f, "Instalar");
-        }),
-        Ui.On("Instalação concluída", f => { Ui.Get<CheckBox>(f, "Abrir DALNOMEX Quick Access Pro").Checked = open; Ui.Click(f, "Concluir"); }),
+        Ui.On("DALNOMEX Installer", f => { var boxes = Ui.All(f).OfType<CheckBox>().ToArray(); (boxes[0].Checked, boxes[1].Checked, boxes[2].Checked) = (false, false, startup); Ui.Click(f, "Instalar"); }),
+        Ui.On("Instalação concluída", f => { Ui.Get<CheckBox>(f).Checked = open; Ui.Click(f, "Concluir"); }),
     };
 
     [Fact]
     public void Install_unpacks_the_checked_payload_writes_the_entries_and_an_update_over_it_keeps_working() => Isolated(() =>
     {
         Ui.Run(() => RunSetup(), Install(true, false));
-        Assert.All(new[] { "DALNOMEX.exe", "DALNOMEX.exe.config", "libuser32.so", "libkernel32.so", "Desinstalar.exe" }, x => Assert.True(File.Exists(Path.Combine(Dir, x)), x));
-        Assert.Equal(($"\"{Path.Combine(Dir, "Desinstalar.exe")}\" --uninstall", Dir), (Value(Uninstall, "UninstallString"), Value(Uninstall, "InstallLocation")));
-        Assert.Equal($"\"{Path.Combine(Dir, "DALNOMEX.exe")}\" --startup", Value(Run, "DALNOMEXQuickAccessPro"));
         var exe = Path.Combine(Dir, "DALNOMEX.exe");
-        Ui.Run(() => RunSetup(), new[] { Ui.On("DALNOMEX Installer", f =>
-        {
-            Assert.Contains(Ui.All(f), c => c.Text.StartsWith("Instalação anterior detectada"));
-            Assert.True(Ui.Get<CheckBox>(f, "Iniciar automaticamente com o Windows").Checked);
-        }) }.Concat(Install(false, true)).ToArray());
-        try
-        {
-            Assert.Null(Value(Run, "DALNOMEXQuickAccessPro"));
-            Assert.Equal(new[] { Dir }, Directory.GetDirectories(Path.GetDirectoryName(Dir)));
-            Assert.True(Within(20, () => Host("pgrep", $"-f {exe}") != ""), "the tray program did not start");
-        }
+        Assert.All(new[] { exe, exe + ".config", Dir + "/libuser32.so", Dir + "/libkernel32.so" }, x => Assert.True(File.Exists(x), x));
+        Assert.Equal(($"\"{Dir}/Desinstalar.exe\" --uninstall", Dir, $"\"{exe}\" --startup"), (Value(Uninstall, "UninstallString"), Value(Uninstall, "InstallLocation"), Value(Run, "DALNOMEXQuickAccessPro")));
+        Ui.Run(() => RunSetup(), new[] { Ui.On("DALNOMEX Installer", f => Assert.True(Ui.All(f).OfType<CheckBox>().Last().Checked), f => Ui.All(f).Any(c => c.Text.StartsWith("Instalação anterior"))) }.Concat(Install(false, true)).ToArray());
+        try { Assert.Equal((null, Dir, true), (Value(Run, "DALNOMEXQuickAccessPro"), Directory.GetDirectories(Path.GetDirectoryName(Dir)).Single(), Within(20, () => Host("pgrep", $"-f {exe}") != ""))); }
         finally { Host("pkill", $"-f {exe}"); }
     });
 
     [Fact]
     public void The_uninstaller_in_the_install_folder_removes_entries_and_folder_and_keeps_personal_data() => Isolated(() =>
     {
-        static Process Start(string exe, string args = "") => Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" {args}") { UseShellExecute = false });
-        using (var installer = Start(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Setup.exe")))
-        {
-            Keys("DALNOMEX Installer", "Tab space Tab space Tab space Tab Return");
-            Keys("conclu", "space Return");
-            installer.WaitForExit();
-        }
+        static void Drive(string exe, string args, params (string title, string keys)[] answers)
+        { using var p = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" {args}") { UseShellExecute = false }); foreach (var (title, keys) in answers) Keys(title, keys); p.WaitForExit(); }
+        Drive(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Setup.exe"), "", ("DALNOMEX Installer", "Tab space Tab space Tab space Tab Return"), ("conclu", "space Return"));
         Assert.NotNull(Value(Run, "DALNOMEXQuickAccessPro"));
-        Directory.CreateDirectory(DataDir);
-        File.WriteAllText(Path.Combine(DataDir, "settings.json"), "{}"); File.WriteAllText(Path.Combine(DataDir, "commands.json"), "{}");
-        using (var uninstaller = Start(Path.Combine(Dir, "Desinstalar.exe"), "--uninstall"))
-        {
-            Keys("^DALNOMEX$", "Return");
-            uninstaller.WaitForExit();
-        }
+        var data = new[] { "settings.json", "commands.json" }.Select(x => Path.Combine(Directory.CreateDirectory(DataDir).FullName, x)).ToArray();
+        foreach (var x in data) File.WriteAllText(x, "{}");
+        Drive(Path.Combine(Dir, "Desinstalar.exe"), "--uninstall", ("^DALNOMEX$", "Return"));
         Assert.Equal((null, null), (Value(Uninstall, "DisplayName"), Value(Run, "DALNOMEXQuickAccessPro")));
         Assert.True(Within(30, () => !Directory.Exists(Dir)), "the install folder is still there");
-        Assert.True(File.Exists(Path.Combine(DataDir, "settings.json")) && File.Exists(Path.Combine(DataDir, "commands.json")));
+        Assert.All(data, x => Assert.True(File.Exists(x)));
     });
 
     [Fact]

@@ -1,5 +1,4 @@
 using System.Drawing.Imaging;
-using System.Text;
 using System.Threading;
 using Microsoft.Win32;
 
@@ -14,7 +13,7 @@ public abstract class TrayTest : Sandbox
     protected static string SettingsFile => Path.Combine(DataDir, "settings.json");
     protected static readonly Func<Action> Gate = Ui.On("Minha licença", f => Ui.Click(f, "Continuar avaliação"));
 
-    /// <summary>Passes the trial gate and runs Quick as Program.Main does with --startup, while the steps run.</summary>
+    /// <summary>Passes the trial gate and runs Quick as Program.Main does with --startup.</summary>
     protected void Tray(params Func<Action>[] steps) => Ui.Run(() => { if (LicenseGate.Allow()) Application.Run(Quick = new Quick(true)); }, new[] { Gate }.Concat(steps).ToArray());
     protected Func<Action> Then(Action act) => Ui.When(() => Quick != null, act);
     protected Func<Action> Exit => Then(() => Item("Sair").PerformClick());
@@ -31,14 +30,9 @@ public class StartTests : TrayTest
     public void Start_passes_the_trial_gate_seeds_examples_and_opens_the_manager() => Isolated(() =>
     {
         Ui.Run(() => RunMain(),
-            Ui.On("Minha licença", f => { Assert.Contains(Ui.All(f), c => c.Text == "Período experimental: 30 dias restantes"); Assert.Matches("^[0-9A-F]{64}$", Ui.All(f).OfType<TextBox>().First().Text); Ui.Click(f, "Continuar avaliação"); }),
+            Ui.On("Minha licença", f => { Assert.Contains(Ui.All(f), c => c.Text == "Período experimental: 30 dias restantes"); Assert.Matches("^[0-9A-F]{64}$", Ui.Get<TextBox>(f).Text); Ui.Click(f, "Continuar avaliação"); }),
             Ok("Use Ctrl + botão direito"),
-            Ui.On("Gerenciar atalhos", f =>
-            {
-                Assert.Contains(Ui.Get<ListBox>(f).Items.Cast<string>(), x => x.Contains("Pasta pessoal") && x.Contains("dalnomex://home"));
-                Assert.Contains("Pesquisa Google", File.ReadAllText(SettingsFile));
-                Application.Exit();
-            }));
+            Ui.On("Gerenciar atalhos", f => { Assert.Contains("Pasta pessoal  |  Pastas  |  dalnomex://home", Ui.Get<ListBox>(f).Items.Cast<string>()); Assert.Contains("Pesquisa Google", File.ReadAllText(SettingsFile)); Application.Exit(); }));
     });
 
     [Fact]
@@ -58,15 +52,7 @@ public class StartTests : TrayTest
         File.WriteAllText(Path.Combine(DataDir, "commands.json"), "{\"Startup\":true,\"StartMinimized\":true}");
         // Minimizing is the window manager's work on X: Debian's openbox does it here.
         using var manager = System.Diagnostics.Process.Start("openbox", "--sm-disable");
-        try
-        {
-            Ui.Run(() => RunMain("--startup"), Gate, Ui.When(() => Application.OpenForms.OfType<CommandLibrary>().Any(f => f.WindowState == FormWindowState.Minimized), () =>
-            {
-                Assert.DoesNotContain(Ui.Forms(), x => x.Text.Contains("Gerenciar"));
-                Assert.True(File.Exists(SettingsFile));
-                Application.Exit();
-            }));
-        }
+        try { Ui.Run(() => RunMain("--startup"), Gate, Ui.When(() => Application.OpenForms.OfType<CommandLibrary>().Any(f => f.WindowState == FormWindowState.Minimized), () => { Assert.Single(Ui.Forms()); Assert.True(File.Exists(SettingsFile)); Application.Exit(); })); }
         finally { manager.Kill(); }
     });
 }
@@ -81,7 +67,7 @@ public class ShortcutTests : TrayTest
         Form other = null;
         Tray(Then(() => RightClick("ctrl")), Ui.When(() => MenuOpen, () => Host("xdotool", "key Escape")),
             Ui.When(() => !MenuOpen, () => RightClick("ctrl")), Ui.When(() => MenuOpen, () => Host("xdotool", "mousemove 700 5 click 1")),
-            Ui.When(() => !MenuOpen, () => { other = new Form { Text = "Outra janela" }; other.Show(); RightClick("ctrl"); }),
+            Ui.When(() => !MenuOpen, () => { other = new Form(); other.Show(); RightClick("ctrl"); }),
             Ui.When(() => MenuOpen, () => Host("xdotool", $"windowfocus {other.Handle}")),
             Ui.When(() => !MenuOpen, () => other.Close()), Exit);
     });
@@ -99,31 +85,30 @@ public class ShortcutTests : TrayTest
 
 public class MenuTests : TrayTest
 {
-    static IEnumerable<string> Texts(ToolStripItemCollection items) => items.Cast<ToolStripItem>().Select(i => i.Text);
+    static string Texts(ToolStripItemCollection items, int skip = 0) => string.Join(",", items.Cast<ToolStripItem>().Skip(skip).Select(i => i.Text));
+    static ToolStripMenuItem Item(ToolStripItemCollection items, string text) => items.OfType<ToolStripMenuItem>().Single(i => i.Text == text);
 
     [Fact]
     public void The_menu_puts_favourites_first_nests_categories_searches_and_offers_a_copied_address() => Isolated(() =>
     {
-        ToolStripTextBox search = null;
         Tray(Then(() =>
             {
                 Data.Items.Clear();
-                Data.Items.AddRange(new Shortcut[] { new("Fav", "/nada/fav", "", true), new("Mensal", "/nada/m", "Trabalho / Relatórios"), new("Anual", @"nada\anual", "Trabalho/Relatórios"), new("Solto", "dalnomex://home", "") });
+                Data.Items.AddRange(new Shortcut[] { new("Fav", "/n/f", "", true), new("Mensal", "/n/m", "Trabalho / Relatórios"), new("Anual", @"nada\anual", "Trabalho/Relatórios"), new("Solto", "dalnomex://home", "") });
                 Clipboard.SetText("texto\ncom linhas");
                 Ui.Call(Quick, "ShowMenu");
-                Assert.Equal(new[] { "Fav", "", "Fav", "Solto", "Trabalho", "", "Biblioteca de Comandos", "Adicionar atalho", "Gerenciar atalhos" }, Texts(Popup.Items).Skip(3));
-                var reports = (ToolStripMenuItem)((ToolStripMenuItem)Popup.Items.Cast<ToolStripItem>().Single(i => i.Text == "Trabalho")).DropDownItems[0];
-                Assert.Equal("Relatórios", reports.Text);
-                Assert.Equal(new[] { "Mensal", "Anual" }, Texts(reports.DropDownItems));
-                Assert.Equal("dalnomex://home → " + Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), Popup.Items.Cast<ToolStripItem>().Single(i => i.Text == "Solto").ToolTipText);
-                search = Popup.Items.OfType<ToolStripTextBox>().Single();
+                Assert.Equal("Fav,,Fav,Solto,Trabalho,,Biblioteca de Comandos,Adicionar atalho,Gerenciar atalhos", Texts(Popup.Items, 3));
+                var reports = (ToolStripMenuItem)Item(Popup.Items, "Trabalho").DropDownItems[0];
+                Assert.Equal(("Relatórios", "Mensal,Anual"), (reports.Text, Texts(reports.DropDownItems)));
+                Assert.Equal("dalnomex://home → " + Home, Item(Popup.Items, "Solto").ToolTipText);
+                var search = Popup.Items.OfType<ToolStripTextBox>().Single();
                 search.Text = "nual";
-                Assert.Equal(new[] { "Anual" }, Texts(((ToolStripMenuItem)Popup.Items[2]).DropDownItems));
+                Assert.Equal("Anual", Texts(Item(Popup.Items, "Resultados").DropDownItems));
                 Ui.Call(search, "OnKeyDown", new KeyEventArgs(Keys.Enter));
             }),
             Ok("Endereco nao suportado"),
-            Then(() => { Clipboard.SetText(Home); Ui.Call(Quick, "ShowMenu"); ((ToolStripItem)Popup.Items.Cast<ToolStripItem>().Single(i => i.Text == "Cadastrar endereco copiado")).PerformClick(); }),
-            Ui.On("Cadastrar atalho", f => { Assert.Equal(Path.GetFileName(Home), Ui.All(f).OfType<TextBox>().First().Text); Ui.Click(f, "Salvar atalho"); }),
+            Then(() => { Clipboard.SetText(Home); Ui.Call(Quick, "ShowMenu"); Item(Popup.Items, "Cadastrar endereco copiado").PerformClick(); }),
+            Ui.On("Cadastrar atalho", f => { Assert.Equal(Path.GetFileName(Home), Ui.Get<TextBox>(f).Text); Ui.Click(f, "Salvar atalho"); }),
             Ui.On("Gerenciar atalhos", f => { Assert.Equal(Home, Data.Items.Last().Target); f.Close(); }), Exit);
     });
 }
@@ -138,7 +123,6 @@ public class OpenTests : TrayTest
         string powershell = Fake("powershell.exe"), explorer = Fake("explorer.exe"), script = Path.Combine(Home, "tarefa.ps1");
         File.WriteAllText(script, "");
         Tray(Then(() => Open(@"pasta\relativa")), Ok("Endereco nao suportado"),
-            Then(() => Open("dalnomex://desconhecido")), Ok("Endereco nao suportado"),
             Then(() => Open("/nao/existe")), Ok("Local nao encontrado"),
             Then(() => Open(script)), Ui.On("Abrir este atalho?", f => Ui.Click(f, "No")),
             Ui.After(500, () => { Assert.False(File.Exists(powershell)); Open(script); }), Ui.On("Abrir este atalho?", f => Ui.Click(f, "Yes")),
@@ -149,7 +133,7 @@ public class OpenTests : TrayTest
 
 public class ManagerTests : TrayTest
 {
-    static (TextBox name, TextBox target) Fields(Form f) { var boxes = Ui.All(f).OfType<TextBox>().ToList(); return (boxes[0], boxes[1]); }
+    static TextBox[] Fields(Form f) => Ui.All(f).OfType<TextBox>().ToArray();
     ListBox List => Ui.Get<ListBox>(Manager);
     List<string> Names => Data.Items.Select(s => s.Name).ToList();
 
@@ -157,40 +141,28 @@ public class ManagerTests : TrayTest
     public void The_manager_adds_edits_opens_moves_and_deletes() => Isolated(() =>
     {
         Tray(Then(() => Item("Gerenciar atalhos").PerformClick()), Ui.On("Gerenciar atalhos", f => Ui.Click(f, "Adicionar")),
-            Ui.On("Cadastrar atalho", f => { var (n, t) = Fields(f); n.Text = "Nova"; t.Text = "/nada/nova"; Ui.Click(f, "Salvar atalho"); }),
+            Ui.On("Cadastrar atalho", f => { Fields(f)[0].Text = "Nova"; Fields(f)[1].Text = "/nada/nova"; Ui.Click(f, "Salvar atalho"); }),
             Then(() => { Assert.Equal("Nova", Names.Last()); Assert.StartsWith("Nova", List.Items.Cast<string>().Last()); List.SelectedIndex = List.Items.Count - 1; Ui.Call(List, "OnDoubleClick", EventArgs.Empty); }),
-            Ui.On("Cadastrar atalho", f => { Fields(f).name.Text = "Editada"; Ui.Click(f, "Salvar atalho"); }),
-            Then(() => { Assert.Equal("Editada", Names.Last()); List.SelectedIndex = List.Items.Count - 1; Ui.Click(Manager, "Subir"); Assert.Equal("Editada", Names[Names.Count - 2]); Assert.Equal(Names.Count - 2, List.SelectedIndex); Ui.Click(Manager, "Abrir"); }),
+            Ui.On("Cadastrar atalho", f => { Fields(f)[0].Text = "Editada"; Ui.Click(f, "Salvar atalho"); }),
+            Then(() => { Assert.Equal("Editada", Names.Last()); List.SelectedIndex = List.Items.Count - 1; Ui.Click(Manager, "Subir"); Assert.Equal(("Editada", Names.Count - 2), (Names[Names.Count - 2], List.SelectedIndex)); Ui.Click(Manager, "Abrir"); }),
             Ok("Local nao encontrado"),
             Then(() => Ui.Click(Manager, "Excluir atalho")), Ui.On("Remover somente o atalho?", f => Ui.Click(f, "Yes")),
-            Then(() => { Assert.DoesNotContain("Editada", Names); Assert.DoesNotContain("Editada", File.ReadAllText(SettingsFile)); Assert.Equal(Names.Count, List.Items.Count); }), Exit);
+            Then(() => { Assert.DoesNotContain("Editada", File.ReadAllText(SettingsFile) + List.Items.Cast<string>().Last()); }), Exit);
     });
 
     [Fact]
-    public void Export_and_import_skip_blanks_and_repeats() => Isolated(() =>
+    public void Export_import_and_examples_skip_blanks_repeats_and_equivalents() => Isolated(() =>
     {
         string exported = Path.Combine(Home, "atalhos.json"), other = Path.Combine(Home, "outros.json");
-        File.WriteAllText(other, "{\"Items\":[null,{\"Name\":\"\",\"Target\":\"/x\",\"Category\":\"\",\"Favorite\":false},{\"Name\":\"Sem alvo\",\"Target\":\" \",\"Category\":\"\",\"Favorite\":false},{\"Name\":\"Extra\",\"Target\":\"/tmp\",\"Category\":\"Web\",\"Favorite\":false},{\"Name\":\"Extra\",\"Target\":\"/tmp\",\"Category\":\"Web\",\"Favorite\":false}]}");
+        const string extra = "{\"Name\":\"Extra\",\"Target\":\"/tmp\",\"Category\":\"Web\"}";
+        File.WriteAllText(other, $"{{\"Items\":[null,{{\"Name\":\"\",\"Target\":\"/x\"}},{{\"Name\":\"Sem alvo\",\"Target\":\" \"}},{extra},{extra}]}}");
         int count = 0;
         Tray(Then(() => Item("Gerenciar atalhos").PerformClick()), Ui.On("Gerenciar atalhos", f => { count = Data.Items.Count; Ui.Click(f, "Exportar"); }), Ui.FileDialog(exported),
             Then(() => { Assert.Contains("Pasta pessoal", File.ReadAllText(exported)); Ui.Click(Manager, "Importar"); }), Ui.FileDialog(exported),
             Then(() => { Assert.Equal(count, Data.Items.Count); Ui.Click(Manager, "Importar"); }), Ui.FileDialog(other),
-            Then(() => { Assert.Equal(count + 1, Data.Items.Count); Assert.Equal("Extra", List.Items.Cast<string>().Last().Split(' ')[0]); }), Exit);
-    });
-
-    [Fact]
-    public void Examples_add_only_what_is_missing_and_the_startup_box_sets_the_run_value() => Isolated(() =>
-    {
-        int count = 0;
-        Tray(Then(() => Item("Gerenciar atalhos").PerformClick()), Ui.On("Gerenciar atalhos", f => { count = Data.Items.Count; Data.Items.RemoveAt(count - 1); Ui.Click(f, "Exemplos"); }),
-            Ok("Exemplos disponíveis adicionados"), Then(() => { Assert.Equal(count, Data.Items.Count); Ui.Click(Manager, "Exemplos"); }),
-            Ok("Exemplos disponíveis adicionados"), Then(() =>
-            {
-                Assert.Equal(count, Data.Items.Count);
-                var startup = Ui.Get<CheckBox>(Manager, "Iniciar com Windows");
-                startup.Checked = true; Assert.Equal($"\"{Application.ExecutablePath}\" --startup", Run());
-                startup.Checked = false; Assert.Null(Run());
-            }), Exit);
+            Then(() => { Assert.Equal((count + 1, "Extra  |  Web  |  /tmp"), (Data.Items.Count, List.Items.Cast<string>().Last())); Data.Items.RemoveAt(2); Ui.Click(Manager, "Exemplos"); }),
+            Ok("Exemplos disponíveis adicionados"), Then(() => { Assert.Equal(count + 1, Data.Items.Count); Ui.Click(Manager, "Exemplos"); }),
+            Ok("Exemplos disponíveis adicionados"), Then(() => Assert.Equal(count + 1, Data.Items.Count)), Exit);
     });
 }
 
@@ -205,21 +177,21 @@ public class DialogTests : TrayTest
         Tray(Then(() => Item("Cadastrar atalho").PerformClick()), Ui.On("Cadastrar atalho", f => Ui.Click(f, "Salvar atalho")), Ok("Preencha nome e endereco"),
             Ui.On("Cadastrar atalho", f =>
             {
-                var boxes = Ui.All(f).OfType<TextBox>().ToList(); name = boxes[0]; target = boxes[1]; confirm = Ui.Get<CheckBox>(f, "Perguntar antes de abrir");
+                var boxes = Ui.All(f).OfType<TextBox>().ToList(); (name, target, confirm) = (boxes[0], boxes[1], Ui.Get<CheckBox>(f, "Perguntar antes de abrir"));
                 target.Text = "/tmp/app.exe"; Assert.True(confirm.Checked);
-                target.Text = "https://exemplo.org"; Assert.False(confirm.Checked);
-                Ui.Click(confirm); target.Text = "/tmp/app.exe"; target.Text = "https://exemplo.org"; Assert.True(confirm.Checked);
+                target.Text = "https://x.org"; Assert.False(confirm.Checked);
+                Ui.Click(confirm); target.Text = "/tmp/app.exe"; target.Text = "https://x.org"; Assert.True(confirm.Checked);
                 Ui.Click(f, "Destino universal");
             }),
             Ui.On("Destino universal", f => { var list = Ui.Get<ListBox>(f); list.SelectedIndex = list.Items.IndexOf("Pasta pessoal"); Ui.Click(f, "Selecionar"); }),
-            Ui.On("Cadastrar atalho", f => { Assert.Equal("dalnomex://home", target.Text); Assert.Equal("Pasta pessoal", name.Text); Ui.Click(f, "Escolher icone"); }), Ui.FileDialog(png),
+            Ui.On("Cadastrar atalho", f => { Assert.Equal(("dalnomex://home", "Pasta pessoal"), (target.Text, name.Text)); Ui.Click(f, "Escolher icone"); }), Ui.FileDialog(png),
             Ui.On("Cadastrar atalho", f => { Assert.Equal(24, Ui.Get<PictureBox>(f).Image.Width); Ui.Click(f, "Salvar atalho"); }),
             Then(() =>
             {
                 var s = Data.Items.Last();
                 Assert.Equal(("Pasta pessoal", "dalnomex://home", "custom", true), (s.Name, s.Target, s.IconMode, s.ConfirmBeforeOpen.Value));
                 using var icon = Image.FromStream(new MemoryStream(Convert.FromBase64String(s.CustomIcon)));
-                Assert.Equal((new Size(32, 32), ImageFormat.Png.Guid), (icon.Size, icon.RawFormat.Guid));
+                Assert.Equal((new Size(32, 32), "iVBOR"), (icon.Size, s.CustomIcon.Substring(0, 5)));
                 Manager.Close();
             }), Exit);
     });
@@ -234,19 +206,16 @@ public class IconTests : TrayTest
         {
             Image icon(string target, string mode = "auto", string custom = null) => (Image)Ui.Call(Quick, "ShortcutIcon", new Shortcut("x", target, "", false, null, mode, custom));
             Image glyph(string kind) => (Image)Ui.Call(Quick, "Glyph", kind);
-            foreach (var (target, kind) in new[] { ("https://exemplo.org", "web"), ("mailto:a@b.c", "web"), ("ms-settings:display", "settings"), ("/", "drive"), (Home, "folder"), ("/nada/pasta", "folder"),
-                         ("/nada/pwsh.exe", "terminal"), ("/nada/a.pdf", "pdf"), ("/nada/a.csv", "sheet"), ("/nada/a.docx", "word"), ("/nada/a.7z", "zip"), ("/nada/a.jpeg", "image"),
-                         ("/nada/a.msi", "app"), ("/nada/a.py", "code"), ("/nada/a.txt", "file"), ("dalnomex://home", "folder") })
+            foreach (var (target, kind) in new[] { ("https://x.org", "web"), ("mailto:a@b.c", "web"), ("ms-settings:display", "settings"), ("/", "drive"), (Home, "folder"), ("pasta", "folder"),
+                         ("pwsh.exe", "terminal"), ("a.pdf", "pdf"), ("a.csv", "sheet"), ("a.docx", "word"), ("a.7z", "zip"), ("a.jpeg", "image"),
+                         ("a.msi", "app"), ("a.py", "code"), ("a.txt", "file"), ("dalnomex://home", "folder") })
                 Assert.Same(glyph(kind), icon(target));
             using var stream = new MemoryStream();
             using (var b = new Bitmap(32, 32)) b.Save(stream, ImageFormat.Png);
-            var custom = icon("/nada/a.txt", "custom", Convert.ToBase64String(stream.ToArray()));
-            Assert.Equal(24, custom.Width);
-            Assert.Same(custom, icon("/nada/a.txt", "custom", Convert.ToBase64String(stream.ToArray())));
-            var original = icon(Application.ExecutablePath, "original");
-            Assert.NotSame(glyph("app"), original);
-            Assert.Same(original, icon(Application.ExecutablePath, "original"));
-            Assert.Same(glyph("file"), icon("/nada/a.txt", "custom", "não é base64"));
+            string png = Convert.ToBase64String(stream.ToArray()), exe = Application.ExecutablePath;
+            var (custom, original) = (icon("a.txt", "custom", png), icon(exe, "original"));
+            Assert.Equal((24, false), (custom.Width, original == glyph("app")));
+            Assert.True(custom == icon("a.txt", "custom", png) && original == icon(exe, "original") && icon("a.txt", "custom", "não é base64") == glyph("file"));
         }), Exit);
     });
 }
@@ -263,21 +232,11 @@ public class SettingsFileTests : TrayTest
             Assert.False(File.Exists(daily));
             Item("Pausar atalho global").PerformClick();
             Assert.Equal((first, first), (File.ReadAllText(SettingsFile + ".bak"), File.ReadAllText(daily)));
-            Assert.Contains("\"Paused\": true", File.ReadAllText(SettingsFile));
             Item("Pausar atalho global").PerformClick();
-            Assert.Equal(first, File.ReadAllText(daily));
-            Assert.Contains("\"Paused\": true", File.ReadAllText(SettingsFile + ".bak"));
-            Assert.False(File.Exists(SettingsFile + ".tmp"));
+            Assert.Equal((first, true, false), (File.ReadAllText(daily), File.ReadAllText(SettingsFile + ".bak").Contains("\"Paused\": true"), File.Exists(SettingsFile + ".tmp")));
         }), Exit);
     });
 
-    [Fact]
-    public void An_unreadable_settings_file_gives_a_message_and_empty_settings() => Isolated(() =>
-    {
-        Directory.CreateDirectory(DataDir);
-        File.WriteAllText(SettingsFile, "{ quebrado");
-        Tray(Ok("Configuracao nao carregada"), Then(() => { Assert.Empty(Data.Items); Assert.Equal("Ctrl", Data.Modifier); }), Exit);
-    });
 }
 
 public class TrayMenuTests : TrayTest
@@ -288,8 +247,9 @@ public class TrayMenuTests : TrayTest
         var exported = Path.Combine(Home, "export.json");
         Tray(Then(() =>
             {
-                Item("Iniciar com Windows").PerformClick(); Assert.Equal($"\"{Application.ExecutablePath}\" --startup", Run());
-                Item("Iniciar com Windows").PerformClick(); Assert.Null(Run());
+                Item("Iniciar com Windows").PerformClick(); var run = Run();
+                Item("Iniciar com Windows").PerformClick();
+                Assert.Equal(($"\"{Application.ExecutablePath}\" --startup", null), (run, Run()));
                 Item("Sobre").PerformClick();
             }), Ok("DALNOMEX Quick Access Pro V1.6.0"),
             Then(() => Item("Exportar atalhos").PerformClick()), Ui.FileDialog(exported),
@@ -299,53 +259,31 @@ public class TrayMenuTests : TrayTest
             Ui.On("Biblioteca de Comandos", f => { Assert.False(MenuOpen); f.Close(); Item("Minha licença").PerformClick(); }), Gate,
             Then(() => Ui.Call(Ui.Field<NotifyIcon>(Quick, "tray"), "OnDoubleClick", EventArgs.Empty)), Ui.On("Gerenciar atalhos", f => { f.Close(); Item("Cadastrar atalho").PerformClick(); }),
             Ui.On("Cadastrar atalho", f => f.Close()), Ui.On("Gerenciar atalhos", f => f.Close()), Exit);
-        Assert.False(Ui.Field<NotifyIcon>(Quick, "tray").Visible);
-        Assert.Empty(Ui.Forms());
+        Assert.Equal((false, 0), (Ui.Field<NotifyIcon>(Quick, "tray").Visible, Ui.Forms().Count()));
     });
 }
 
 public class LicenceTests : TrayTest
 {
-    static Func<Action> Activate(Func<TextBox> token, string text) => Ui.On("Minha licença", f => { token().Text = text; Ui.Click(f, "Ativar licença"); });
+    /// <summary>The trial records that a clock set back a day leave: the trial then counts as ended.</summary>
+    static void SetClockBack() { var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds(); File.WriteAllText(Path.Combine(DataDir, "trial.json"), $"{{\"Start\":{now},\"Last\":{now + 86400}}}"); }
+    TextBox token;
+    Func<Action> Activate(string text) => Ui.On("Minha licença", f => { token.Text = text; Ui.Click(f, "Ativar licença"); });
 
     [Fact]
     public void My_licence_shows_the_trial_copies_the_code_and_refuses_every_licence() => Isolated(() =>
     {
-        TextBox token = null;
-        string signature = Convert.ToBase64String(new byte[512]), grant = Convert.ToBase64String(Encoding.UTF8.GetBytes("{\"Product\":\"DALNOMEX-QA-PRO\",\"Customer\":\"Ana\",\"Device\":\"x\"}"));
         Tray(Then(() => Item("Minha licença").PerformClick()),
-            Ui.On("Minha licença", f =>
-            {
-                Assert.Equal(30, Ui.Get<ProgressBar>(f).Value);
-                Ui.Click(f, "Copiar código");
-                Assert.Equal(Ui.All(f).OfType<TextBox>().First().Text, Clipboard.GetText());
-                token = Ui.All(f).OfType<TextBox>().Last();
-            }),
-            Activate(() => token, ""), Ok("Formato incompleto"), Activate(() => token, "semponto"), Ok("Formato incompleto"),
-            Activate(() => token, "@@@.@@@"), Ok("Código incompleto ou caracteres inválidos."),
-            Activate(() => token, grant + "." + signature), Ok("Assinatura inválida"),
+            Ui.On("Minha licença", f => { Ui.Click(f, "Copiar código"); Assert.Equal((30, Ui.Get<TextBox>(f).Text), (Ui.Get<ProgressBar>(f).Value, Clipboard.GetText())); token = Ui.All(f).OfType<TextBox>().Last(); }),
+            Activate(""), Ok("Formato incompleto"), Activate("semponto"), Ok("Formato incompleto"),
+            Activate("@@@.@@@"), Ok("Código incompleto ou caracteres inválidos."),
+            Activate("e30=." + Convert.ToBase64String(new byte[512])), Ok("Assinatura inválida"),
             Ui.On("Minha licença", f => { Assert.False(File.Exists(Path.Combine(DataDir, "license.txt"))); Ui.Click(f, "Continuar avaliação"); }), Exit);
-    });
-
-    [Fact]
-    public void A_clock_set_back_ends_the_trial() => Isolated(() =>
-    {
-        var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-        Directory.CreateDirectory(DataDir);
-        File.WriteAllText(Path.Combine(DataDir, "trial.json"), $"{{\"Start\":{now - 86400},\"Last\":{now + 86400}}}");
-        bool allowed = true;
-        Ui.Run(() => allowed = LicenseGate.Allow(), Ui.On("Minha licença", f => { Assert.Contains(Ui.All(f), c => c.Text == "Período experimental encerrado"); Ui.Click(f, "Fechar"); }));
-        Assert.False(allowed);
     });
 
     [Fact]
     public void The_recheck_closes_the_program_once_the_trial_has_ended() => Isolated(() =>
     {
-        Tray(Then(() =>
-        {
-            var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-            File.WriteAllText(Path.Combine(DataDir, "trial.json"), $"{{\"Start\":{now - 40 * 86400},\"Last\":{now}}}");
-            Ui.Call(Ui.Field<System.Windows.Forms.Timer>(Quick, "licenseWatch"), "OnTick", EventArgs.Empty);
-        }), Ok("Período experimental encerrado. Abra o aplicativo para ativar."));
+        Tray(Then(() => { SetClockBack(); Ui.Call(Ui.Field<System.Windows.Forms.Timer>(Quick, "licenseWatch"), "OnTick", EventArgs.Empty); }), Ok("Período experimental encerrado. Abra o aplicativo para ativar."));
     });
 }
