@@ -56,7 +56,7 @@ static class Setup
 
             Step(10, "Verificando integridade do pacote...");
             using (var embedded = Assembly.GetExecutingAssembly().GetManifestResourceStream("payload.zip")!)
-                if (Convert.ToHexString(SHA256.HashData(embedded)) != typeof(Setup).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == "PayloadHash").Value) throw new Exception("Pacote corrompido.");
+                if (Convert.ToHexString(SHA256.HashData(embedded)) != Assembly.GetExecutingAssembly().GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == "PayloadHash").Value) throw new Exception("Pacote corrompido.");
 
             Step(25, "Preparando arquivos...");
             var stage = Dir + ".stage-" + Guid.NewGuid().ToString("N"); var backup = Dir + ".backup-" + Guid.NewGuid().ToString("N");
