@@ -109,7 +109,8 @@ public class MenuTests : TrayTest
             Ok("Endereco nao suportado"),
             Then(() => { Clipboard.SetText(Home); Ui.Call(Quick, "ShowMenu"); Item(Popup.Items, "Cadastrar endereco copiado").PerformClick(); }),
             Ui.On("Cadastrar atalho", f => { Assert.Equal(Path.GetFileName(Home), Ui.Get<TextBox>(f).Text); Ui.Click(f, "Salvar atalho"); }),
-            Ui.On("Gerenciar atalhos", f => { Assert.Equal(Home, Data.Items.Last().Target); f.Close(); }), Exit);
+            Ui.On("Gerenciar atalhos", f => { Assert.Equal(Home, Data.Items.Last().Target); f.Close(); }),
+            Then(() => Item(Popup.Items, "Cadastrar endereco copiado").PerformClick()), Ui.On("Cadastrar atalho", f => f.Close()), Exit);
     });
 }
 
