@@ -10,11 +10,14 @@
  * - GetForegroundWindow / SetForegroundWindow / IsWindow / IsChild: a top-level window is named by
  *   its first child window where it has one, which is the number Mono gives a Form's Handle (Mono's
  *   client window inside its top-level window). With no window manager, the focus is the window that
- *   X gives it: one set by XSetInputFocus, or the top-level window under the pointer (PointerRoot). */
+ *   X gives it: one set by XSetInputFocus, or the top-level window under the pointer (PointerRoot).
+ * - GetWindowThreadProcessId: the process of the X client that made the window (X-Resource
+ *   extension); the answer is non-zero when the process is known, the thread is not told. */
 #include <X11/Xlib.h>
 #include <X11/Xproto.h>
 #include <X11/keysym.h>
 #include <X11/extensions/record.h>
+#include <X11/extensions/XRes.h>
 #include <pthread.h>
 #include <stdint.h>
 #include <stdlib.h>
@@ -164,4 +167,16 @@ int IsChild(void *parent, void *child) {
         }
     pthread_mutex_unlock(&lock);
     return found;
+}
+
+unsigned int GetWindowThreadProcessId(void *window, unsigned int *process) {
+    XResClientIdSpec spec = { (XID)(uintptr_t)window, XRES_CLIENT_ID_PID_MASK }; XResClientIdValue *ids = NULL; long n = 0; pid_t pid = -1;
+    pthread_mutex_lock(&lock);
+    if (window && open_display() && XResQueryClientIds(dpy, 1, &spec, &n, &ids) == Success) {
+        for (long i = 0; i < n && pid == -1; i++) pid = XResGetClientPid(&ids[i]);
+        XResClientIdsDestroy(n, ids);
+    }
+    pthread_mutex_unlock(&lock);
+    if (process) *process = pid == -1 ? 0 : (unsigned int)pid;
+    return pid != -1;
 }

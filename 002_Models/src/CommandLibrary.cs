@@ -46,6 +46,7 @@ internal class CommandLibrary:Form
     [System.Runtime.InteropServices.DllImport("user32.dll")]private static extern IntPtr GetForegroundWindow();
     [System.Runtime.InteropServices.DllImport("user32.dll")]private static extern bool SetForegroundWindow(IntPtr h);
     [System.Runtime.InteropServices.DllImport("user32.dll")]private static extern bool IsWindow(IntPtr h);
+    [System.Runtime.InteropServices.DllImport("user32.dll")]private static extern uint GetWindowThreadProcessId(IntPtr h,out uint process);
 
     private static LibraryData Load()
     {
@@ -125,8 +126,8 @@ internal class CommandLibrary:Form
         // rather than the previous selection.
         list.MouseDown+=(_,e)=>{if(e.Button==MouseButtons.Right){int row=list.IndexFromPoint(e.Location);if(row>=0)list.SelectedIndex=row;}};
         // Every 200 ms this picks up system theme changes and records the foreground window when
-        // it belongs to no form of this application, dialogs included.
-        focusTimer.Tick+=(_,_)=>{if(lastDark!=Theme.Dark){lastDark=Theme.Dark;ApplyAppearance();RefreshList();}var foreground=GetForegroundWindow();if(foreground!=IntPtr.Zero&&foreground!=Handle&&!Application.OpenForms.Cast<Form>().Any(form=>form.IsHandleCreated&&form.Handle==foreground))previousWindow=foreground;};
+        // it belongs to no window of this process, message boxes and file dialogs included.
+        focusTimer.Tick+=(_,_)=>{if(lastDark!=Theme.Dark){lastDark=Theme.Dark;ApplyAppearance();RefreshList();}var foreground=GetForegroundWindow();if(foreground!=IntPtr.Zero&&foreground!=Handle&&!Application.OpenForms.Cast<Form>().Any(form=>form.IsHandleCreated&&form.Handle==foreground)&&GetWindowThreadProcessId(foreground,out var process)!=0&&process!=Environment.ProcessId)previousWindow=foreground;};
         focusTimer.Start();FormClosed+=(_,_)=>{focusTimer.Dispose();tips.Dispose();};
         // Compact mode is reset on open unless RememberCompact is set.
         if(!data.RememberCompact)data.Compact=false;
