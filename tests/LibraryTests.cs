@@ -93,7 +93,7 @@ public class EditTests : LibraryTest
             Then(() =>
             {
                 Assert.Equal("Listar arquivos,Pasta atual,Versão do Windows,Eco,Eco - Cópia", Names);
-                Ui.Call(Lib, "Move", -1);
+                Ui.Call(Lib, "MoveItem", -1);
                 Assert.Equal(("Listar arquivos,Pasta atual,Versão do Windows,Eco - Cópia,Eco", "Eco - Cópia"), (Names, List.SelectedItem));
                 Ui.Call(List, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, List.ClientSize.Width - 50, 20, 0));
                 Assert.Equal((false, 0), (LibData.Items[0].Favorite, List.SelectedIndex));
@@ -115,12 +115,12 @@ public class LibraryFileTests : LibraryTest
         Library(Then(() =>
         {
             Assert.Equal(("Listar arquivos,Pasta atual,Versão do Windows", false), (Rows, File.Exists(Commands)));
-            Ui.Call(Lib, "Move", 1);
+            Ui.Call(Lib, "MoveItem", 1);
             var first = Saved;
             Assert.False(File.Exists(Commands + ".bak"));
-            Ui.Call(Lib, "Move", 1);
+            Ui.Call(Lib, "MoveItem", 1);
             Assert.Equal((first, first), (File.ReadAllText(Commands + ".bak"), File.ReadAllText(daily)));
-            Ui.Call(Lib, "Move", -1);
+            Ui.Call(Lib, "MoveItem", -1);
             Assert.Equal((first, false), (File.ReadAllText(daily), File.Exists(Commands + ".tmp")));
         }));
     });

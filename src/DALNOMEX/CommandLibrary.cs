@@ -48,7 +48,7 @@ internal class CommandLibrary:Form
     [System.Runtime.InteropServices.DllImport("user32.dll")]private static extern bool IsWindow(IntPtr h);
     [System.Runtime.InteropServices.DllImport("user32.dll")]private static extern uint GetWindowThreadProcessId(IntPtr h,out uint process);
 
-    private static LibraryData Load()
+    private static LibraryData LoadData()
     {
         // Sample entries are used only when no file exists. They reach disk on the first Save.
         if(!File.Exists(FilePath))return new LibraryData{Items=[
@@ -61,11 +61,11 @@ internal class CommandLibrary:Form
     /// <summary>
     /// Reads the file again on each access. Any read or parse failure counts as false.
     /// </summary>
-    public static bool OpenAtStartup{get{try{return Load().Startup;}catch{return false;}}}
+    public static bool OpenAtStartup{get{try{return LoadData().Startup;}catch{return false;}}}
 
     public CommandLibrary(Icon icon)
     {
-        try{data=Load();}
+        try{data=LoadData();}
         catch(Exception ex){data=new LibraryData();writable=false;MessageBox.Show("Biblioteca não carregada; arquivo preservado. "+ex.Message);}
         Text="Biblioteca de Comandos — dalnomex Quick Access";Icon=icon;Font=new Font("Segoe UI",10);MinimumSize=new Size(440,360);Size=new Size(Math.Max(440,data.W),Math.Max(360,data.H));
         // The rectangle uses the clamped Width/Height, not the raw saved W/H.
@@ -97,7 +97,7 @@ internal class CommandLibrary:Form
         var bar=Bar();var copy=AddButton(bar,"Copiar comando",()=>Copy(),true);Decorate(copy,"copy",Color.White);Decorate(AddButton(bar,"Editar",()=>{if(Selected()>=0)Edit(Selected());}),"pencil",Color.DimGray);Decorate(AddButton(bar,"Duplicar",()=>{int i=Selected();if(i>=0)Edit(-1,null,data.Items[i]);}),"copy",Color.DimGray);
         var more=AddButton(bar,"",()=>{},false);more.Image=Glyph("more",Color.DimGray);more.AutoSize=false;more.Width=34;more.AccessibleName="Mais opções";
         var menu=new ContextMenuStrip();void Menu(string n,Action a)=>menu.Items.Add(n,null,(_,_)=>a());
-        Menu("Excluir",()=>Delete());Menu("Mover para cima",()=>Move(-1));Menu("Mover para baixo",()=>Move(1));Menu("Colar texto",()=>{try{Edit(-1,Clipboard.GetText());}catch(Exception ex){Error(ex);}});Menu("Exportar",Export);Menu("Importar",Import);Menu("Modo compacto",()=>{data.Compact=!data.Compact;LayoutMode();Save();});Menu("Preferências",Preferences);
+        Menu("Excluir",()=>Delete());Menu("Mover para cima",()=>MoveItem(-1));Menu("Mover para baixo",()=>MoveItem(1));Menu("Colar texto",()=>{try{Edit(-1,Clipboard.GetText());}catch(Exception ex){Error(ex);}});Menu("Exportar",Export);Menu("Importar",Import);Menu("Modo compacto",()=>{data.Compact=!data.Compact;LayoutMode();Save();});Menu("Preferências",Preferences);
         more.Click+=(_,_)=>{Theme.Menu(menu);menu.Show(more,new Point(0,more.Height));};
         root.Controls.Add(bar,0,5);
         var footer=new TableLayoutPanel{Dock=DockStyle.Fill,AutoSize=true,ColumnCount=2};footer.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100));footer.ColumnStyles.Add(new ColumnStyle());footer.Controls.Add(count,0,0);footer.Controls.Add(status,1,0);footer.Padding=new Padding(0,8,0,0);footer.Paint+=(_,e)=>{using var p=new Pen(Theme.Line);e.Graphics.DrawLine(p,0,0,footer.Width,0);};root.Controls.Add(footer,0,6);
@@ -248,8 +248,8 @@ internal class CommandLibrary:Form
         var old=i<0?duplicate??new CommandEntry("",initial??"","","",false):data.Items[i];
         using var f=new Form{Text=i>=0?"Editar comando":"Novo comando",Size=new Size(560,530),StartPosition=FormStartPosition.CenterParent,Font=Font,TopMost=TopMost};
         var p=new TableLayoutPanel{Dock=DockStyle.Fill,ColumnCount=1};p.AutoScroll=true;p.Padding=new(12);
-        f.Controls.Add(p);TextBox L(string label,string value,int height=26){p.Controls.Add(new Label{Text=label,AutoSize=true});var b=new TextBox{Text=value,Dock=DockStyle.Top};b.Multiline=height>30;b.Height=height;b.ScrollBars=height>30?ScrollBars.Vertical:ScrollBars.None;p.Controls.Add(b);return b;}
-        var n=L("Nome",duplicate!=null?old.Name+" - Cópia":old.Name);var c=L("Categoria / Subcategoria",old.Category);var e=L("Descrição opcional",old.Description);var t=L("Comando ou texto (variáveis: {{Nome}})",old.Content,180);
+        f.Controls.Add(p);TextBox Field(string label,string value,int height=26){p.Controls.Add(new Label{Text=label,AutoSize=true});var b=new TextBox{Text=value,Dock=DockStyle.Top};b.Multiline=height>30;b.Height=height;b.ScrollBars=height>30?ScrollBars.Vertical:ScrollBars.None;p.Controls.Add(b);return b;}
+        var n=Field("Nome",duplicate!=null?old.Name+" - Cópia":old.Name);var c=Field("Categoria / Subcategoria",old.Category);var e=Field("Descrição opcional",old.Description);var t=Field("Comando ou texto (variáveis: {{Nome}})",old.Content,180);
         var fav=new CheckBox{Text="Favorito",Checked=old.Favorite,AutoSize=true};p.Controls.Add(fav);var ok=new Button{Text="Salvar comando",AutoSize=true,BackColor=Teal,ForeColor=Color.White};p.Controls.Add(ok);
         ok.Click+=(_,_)=>{if(string.IsNullOrWhiteSpace(n.Text)||string.IsNullOrWhiteSpace(t.Text)){MessageBox.Show(f,"Preencha nome e conteúdo.");return;}f.DialogResult=DialogResult.OK;};
         // New and duplicated entries start with no usage. Edits keep Count and Last.
@@ -285,7 +285,7 @@ internal class CommandLibrary:Form
     {
         int i=Selected();if(i<0||!writable)return;if(!data.ConfirmDelete||MessageBox.Show(this,"Excluir este comando?","DALNOMEX",MessageBoxButtons.YesNo)==DialogResult.Yes){data.Items.RemoveAt(i);Save();RefreshList();}
     }
-    private void Move(int delta)
+    private void MoveItem(int delta)
     {
         // Swaps with the neighbour in data.Items, which may be hidden by the current filter or
         // search.
@@ -317,7 +317,7 @@ internal class CommandLibrary:Form
         foreach(Form form in Application.OpenForms)if(form!=this)Theme.Apply(form);
     }
 
-    public static string SavedTheme{get{try{return Load().Theme;}catch{return "Claro";}}}
+    public static string SavedTheme{get{try{return LoadData().Theme;}catch{return "Claro";}}}
 
     private void Preferences()
     {
