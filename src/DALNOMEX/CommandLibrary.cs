@@ -113,7 +113,7 @@ internal class CommandLibrary:Form
         list.MouseUp+=(_,e)=>{if(e.Button!=MouseButtons.Left)return;int row=list.IndexFromPoint(e.Location);if(row<0||row>=visible.Count)return;int index=visible[row];if(e.X>=list.ClientSize.Width-36){list.SelectedIndex=row;Copy();}else if(e.X>=list.ClientSize.Width-72&&writable){data.Items[index]=data.Items[index] with{Favorite=!data.Items[index].Favorite};Save();RefreshList(index);}};
         // Text width is Width-110, leaving the icon strip free. Math.Max(1) keeps the rectangle
         // valid on a very narrow list.
-        list.DrawItem+=(_,e)=>{if(e.Index<0||e.Index>=visible.Count)return;var item=data.Items[visible[e.Index]];var b=e.Bounds;using var back=new SolidBrush(e.State.HasFlag(DrawItemState.Selected)?Theme.Selected:list.BackColor);e.Graphics.FillRectangle(back,b);using var pen=new Pen(Theme.Line);e.Graphics.DrawLine(pen,b.Left,b.Bottom-1,b.Right,b.Bottom-1);using var term=Glyph("terminal",Theme.Accent);e.Graphics.DrawImage(term,b.X+8,b.Y+9);TextRenderer.DrawText(e.Graphics,item.Name,Font,new Rectangle(b.X+32,b.Y+7,Math.Max(1,b.Width-110),20),e.State.HasFlag(DrawItemState.Selected)?Theme.Text:Theme.Text,TextFormatFlags.EndEllipsis);if(data.ShowPreview)TextRenderer.DrawText(e.Graphics,item.Content.Replace("\r"," ").Replace("\n"," "),Font,new Rectangle(b.X+32,b.Y+28,Math.Max(1,b.Width-110),20),Theme.Muted,TextFormatFlags.EndEllipsis);using var favorite=Glyph("star",item.Favorite?Theme.C("E5B54B"):Theme.Muted,item.Favorite);using var copyIcon=Glyph("copy",Theme.Muted);e.Graphics.DrawImage(favorite,b.Right-62,b.Y+19);e.Graphics.DrawImage(copyIcon,b.Right-28,b.Y+19);};
+        list.DrawItem+=(_,e)=>{if(e.Index<0||e.Index>=visible.Count)return;var item=data.Items[visible[e.Index]];var b=e.Bounds;using var back=new SolidBrush(e.State.HasFlag(DrawItemState.Selected)?Theme.Selected:list.BackColor);e.Graphics.FillRectangle(back,b);using var pen=new Pen(Theme.Line);e.Graphics.DrawLine(pen,b.Left,b.Bottom-1,b.Right,b.Bottom-1);using var term=Glyph("terminal",Theme.Accent);e.Graphics.DrawImage(term,b.X+8,b.Y+9);TextRenderer.DrawText(e.Graphics,item.Name,Font,new Rectangle(b.X+32,b.Y+7,Math.Max(1,b.Width-110),20),Theme.Text,TextFormatFlags.EndEllipsis);if(data.ShowPreview)TextRenderer.DrawText(e.Graphics,item.Content.Replace("\r"," ").Replace("\n"," "),Font,new Rectangle(b.X+32,b.Y+28,Math.Max(1,b.Width-110),20),Theme.Muted,TextFormatFlags.EndEllipsis);using var favorite=Glyph("star",item.Favorite?Theme.C("E5B54B"):Theme.Muted,item.Favorite);using var copyIcon=Glyph("copy",Theme.Muted);e.Graphics.DrawImage(favorite,b.Right-62,b.Y+19);e.Graphics.DrawImage(copyIcon,b.Right-28,b.Y+19);};
         tips.SetToolTip(pin,"Fixar ou desafixar janela");tips.SetToolTip(configure,"Preferências");tips.SetToolTip(copy,"Copiar comando");tips.SetToolTip(more,"Mais opções");
 
         var itemMenu=new ContextMenuStrip();
@@ -187,7 +187,7 @@ internal class CommandLibrary:Form
     /// Compact mode hides the preview block and pins row 4 to absolute height 0. In AutoSize the
     /// height value is ignored.
     /// </summary>
-    private void LayoutMode(){previewLabel.Parent!.Visible=!data.Compact;((TableLayoutStyle)root.RowStyles[4]).SizeType=data.Compact?SizeType.Absolute:SizeType.AutoSize;root.RowStyles[4].Height=0;}
+    private void LayoutMode(){previewLabel.Parent!.Visible=!data.Compact;root.RowStyles[4].SizeType=data.Compact?SizeType.Absolute:SizeType.AutoSize;root.RowStyles[4].Height=0;}
 
     private void Save()
     {
@@ -220,7 +220,7 @@ internal class CommandLibrary:Form
         // Dispose also removes each chip from the panel. ToArray avoids changing the collection
         // while iterating.
         foreach(Control c in chips.Controls.Cast<Control>().ToArray())c.Dispose();
-        foreach(string category in filter.Items.Cast<string>()){var chip=Pill(category,category==current);chip.Height=25;chip.Padding=new Padding(4,0,4,0);string value=category;chip.Click+=(_,_)=>filter.SelectedItem=value;chips.Controls.Add(chip);}
+        foreach(string category in filter.Items.Cast<string>()){var chip=Pill(category,category==current);chip.Height=25;chip.Padding=new Padding(4,0,4,0);chip.Click+=(_,_)=>filter.SelectedItem=category;chips.Controls.Add(chip);}
         list.Items.Clear();visible.Clear();
         IEnumerable<int> sequence=Enumerable.Range(0,data.Items.Count);
         // "Recentes" drops entries never copied and orders by latest use.
