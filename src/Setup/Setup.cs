@@ -34,11 +34,11 @@ static class Setup
             form.Icon = Icon.ExtractAssociatedIcon(Environment.ProcessPath!);
             var panel = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false, Padding = new Padding(24), AutoScroll = true };
             form.Controls.Add(panel);
-            var brand = L("DALNOMEX", 45); brand.Font = new Font("Segoe UI", 19, FontStyle.Bold); brand.ForeColor = Color.FromArgb(22, 135, 123); panel.Controls.Add(brand);
-            panel.Controls.Add(L("Quick Access Pro - Atualização V1.6.0", 28));
-            panel.Controls.Add(L("Novo pacote inteiro: offline, integridade e instalação segura.", 28));
+            var brand = Line("DALNOMEX", 45); brand.Font = new Font("Segoe UI", 19, FontStyle.Bold); brand.ForeColor = Color.FromArgb(22, 135, 123); panel.Controls.Add(brand);
+            panel.Controls.Add(Line("Quick Access Pro - Atualização V1.6.0", 28));
+            panel.Controls.Add(Line("Novo pacote inteiro: offline, integridade e instalação segura.", 28));
             panel.Controls.Add(new TextBox { Text = Dir, ReadOnly = true, Width = 570 });
-            panel.Controls.Add(L(Directory.Exists(Dir) ? "Instalação anterior detectada: atualização no mesmo local." : "Nova instalação.", 28));
+            panel.Controls.Add(Line(Directory.Exists(Dir) ? "Instalação anterior detectada: atualização no mesmo local." : "Nova instalação.", 28));
             var desktop = new CheckBox { Text = "Criar atalho na área de trabalho", Checked = true, AutoSize = true };
             var startMenu = new CheckBox { Text = "Adicionar ao menu Iniciar", Checked = true, AutoSize = true };
             var startup = new CheckBox { Text = "Iniciar automaticamente com o Windows", Checked = Registry.CurrentUser.OpenSubKey(Run)?.GetValue("DALNOMEXQuickAccessPro") is not null, AutoSize = true };
@@ -128,5 +128,5 @@ static class Setup
         remove.ArgumentList.Add("Wait-Process -Id " + Environment.ProcessId + " -ErrorAction SilentlyContinue; Remove-Item -LiteralPath '" + Dir.Replace("'", "''") + "' -Recurse -Force");
         Process.Start(remove);
     }
-    internal static Label L(string t, int h = 28) => new() { Text = t, Width = 570, Height = h, ForeColor = Color.FromArgb(35, 45, 50) };
+    internal static Label Line(string t, int h = 28) => new() { Text = t, Width = 570, Height = h, ForeColor = Color.FromArgb(35, 45, 50) };
 }
