@@ -13,7 +13,7 @@ internal class CommandLibrary:Form
     private readonly ToolTip tips=new ToolTip();
     private LibraryData data;
     /// <summary>
-    /// Set to false when the file exists but could not be read. Save, Edit, Delete, Move, Import
+    /// Set to false when the file exists but could not be read. Save, Edit, Delete, MoveItem, Import
     /// and favorite toggling then do nothing, so the unreadable file is never overwritten.
     /// </summary>
     private bool writable=true;
